@@ -1,0 +1,35 @@
+using System.Windows;
+using System.Windows.Controls.Primitives;
+using PdfG.Core;
+
+namespace PdfG;
+
+public partial class MainWindow
+{
+    private sealed partial class bq
+    {
+        internal void OnMoveDragDelta(object sender, DragDeltaEventArgs e)
+        {
+            // Changes accumulate from the drag start and are applied to the original rectangle,
+            // not to the last result.
+            dx += e.HorizontalChange;
+            dy += e.VerticalChange;
+            current = SignatureGeometry.Move(original, dx, dy,
+                new System.Windows.Size(abu.Overlay.Width, abu.Overlay.Height));
+            abv();
+        }
+
+        internal void OnResizeDragDelta(object sender, DragDeltaEventArgs e)
+        {
+            dx += e.HorizontalChange;
+            dy += e.VerticalChange;
+            // Dragging along the dominant axis sets the width directly; a mostly vertical drag is
+            // scaled by the original aspect ratio, so a 200x100 signature dragged down 30 grows 60
+            // wide.
+            double width = original.Width + (Math.Abs(dx) >= Math.Abs(dy) ? dx : dy * original.Width / original.Height);
+            current = SignatureGeometry.Resize(original, width,
+                new System.Windows.Size(abu.Overlay.Width, abu.Overlay.Height));
+            abv();
+        }
+    }
+}
