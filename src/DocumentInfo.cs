@@ -48,3 +48,11 @@ namespace PdfG
         /// </summary>
         bool CanCopy);
 }
+
+namespace PdfG
+{
+    /// <summary>
+    /// One page, with its size in display units (1/96 inch) after the page's rotation.
+    /// </summary>
+    internal sealed record PageInfo(Size Size);
+}

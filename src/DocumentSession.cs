@@ -43,6 +43,15 @@ public sealed class DocumentSession(PdfDocument document, string path) : INotify
 	public void Dispose() => Document.Dispose();
 }
 
+public sealed record SavedCopy(string Path);
+
+public sealed class DocumentHistory
+{
+	public bool IsDirty { get; private set; }
+	public void MarkEdited() => IsDirty = true;
+	public void MarkSaved() => IsDirty = false;
+}
+
 public sealed record TextDraft(TextItem Item, ScanLine Line, string Replacement, bool Fit, bool Fallback, TextItem? NextLine = null)
 {
 	// Tracks whether this draft represents a real edit.

@@ -117,7 +117,7 @@ public static class FormDetection
             // multiline test.
             bool checkbox = box.Width is >= 6 and <= 25 && box.Height is >= 6 and <= 25 && box.Width / box.Height is > 0.65 and < 1.5;
             result.Add(new NewFormField(page, name,
-                checkbox ? NewFieldKind.Checkbox : multiline ? NewFieldKind.Multiline : NewFieldKind.Text,
+                checkbox ? NewFieldKind.CheckBox : multiline ? NewFieldKind.Multiline : NewFieldKind.Text,
                 doc.PageBounds(page, box)));
         }
         return result;
