@@ -190,7 +190,7 @@ public static class PdfFormCreation
         if (add.Kind == NewFieldKind.Dropdown)
           obj["/Opt"] = new JsonArray(add.Options!.Select(s => JsonValue.Create("u:" + s)).ToArray());
       }
-      string w8 = New(obj);
+      string w8 = NewValue(obj);
       // A single object serves as both the field and its widget, so the same reference goes into
       // /Fields and into the page's /Annots.
       fields.Add(w8); annots.Add(w8);

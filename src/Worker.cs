@@ -59,6 +59,8 @@ internal static class WorkerClient
         {
             // A worker that crashed or broke the protocol is ended, so the next Use starts anew.
             if (!process.HasExited) process.Kill();
+            process.Dispose();
+            worker = null;
             throw new IOException("The text recognition worker stopped. Try again.", ex);
         }
         if (reply.Message.Error is { } error)
