@@ -48,7 +48,7 @@ internal static class WorkerClient
     /// </summary>
     public static WorkerPacket<WorkerReply> Call(WorkerRequest request, byte[]? bytes = null)
     {
-        var process = worker ?? throw new InvalidOperationException("Call the worker inside WorkerClient.Use.");
+        var process = worker!;
         WorkerPacket<WorkerReply> reply;
         try
         {
@@ -63,13 +63,9 @@ internal static class WorkerClient
             worker = null;
             throw new IOException("The text recognition worker stopped. Try again.", ex);
         }
+        // A missing engine stays a missing library; any other failure is an I/O error of the worker.
         if (reply.Message.Error is { } error)
-            throw reply.Message.ErrorType switch
-            {
-                nameof(DllNotFoundException) => new DllNotFoundException(error),
-                nameof(IOException) or nameof(FileNotFoundException) or nameof(DirectoryNotFoundException) or nameof(InvalidDataException) => new IOException(error),
-                _ => new InvalidOperationException(error)
-            };
+            throw reply.Message.ErrorType == nameof(DllNotFoundException) ? new DllNotFoundException(error) : new IOException(error);
         return reply;
     }
 }
