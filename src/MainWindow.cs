@@ -212,11 +212,13 @@ public partial class MainWindow
         var doc = session!.Document;
         int page = session.Page;
         foreach (var mark in Overlay.Children.OfType<Rectangle>().ToList()) Overlay.Children.Remove(mark);
-        // Recognised lines are in page space from the corner of the page's area.
-        var area = doc.PageBounds(page, new Rect(doc.PageSize(page)));
         if (session.ScanMode)
+        {
+            // Recognised lines are in page space from the corner of the page's area.
+            var area = doc.PageBounds(page, new Rect(doc.PageSize(page)));
             foreach (var line in session.ScanLines)
                 Mark(doc.DisplayBounds(page, Rect.Offset(line.Bounds, area.X, area.Y)), Brushes.SeaGreen, line.Text);
+        }
         if (selected?.Page == page) Mark(doc.DisplayBounds(page, selected.Bounds), Brushes.DodgerBlue, null).StrokeThickness = 2;
     }
 
