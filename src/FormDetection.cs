@@ -66,6 +66,8 @@ public static class FormDetection
                 box = new Rect(a.x0 / 2.0, (a.y - 30) / 2.0, (a.x1 - a.x0) / 2.0, 15);
             }
             else continue;
+            // PdfFormCreation.Create takes no field under 6 points wide or high, so none is proposed.
+            if (doc.PageBounds(page, box) is { Width: < 6 } or { Height: < 6 }) continue;
             // Boxes are scanned in line order, so the first accepted box wins any overlap; later
             // overlapping candidates are dropped.
             if (boxes.Any(r => r.IntersectsWith(box))) continue;
@@ -113,8 +115,8 @@ public static class FormDetection
             for (int n = 2; !taken.Add(name); n++) name = label + " " + n;
 
             bool multiline = box.Height > 32;
-            // Roughly square boxes of 6 to 25 css px become checkboxes, taking precedence over the
-            // multiline test.
+            // Roughly square boxes of at least 6 points (see above) and at most 25 css px become
+            // checkboxes, taking precedence over the multiline test.
             bool checkbox = box.Width is >= 6 and <= 25 && box.Height is >= 6 and <= 25 && box.Width / box.Height is > 0.65 and < 1.5;
             result.Add(new NewFormField(page, name,
                 checkbox ? NewFieldKind.CheckBox : multiline ? NewFieldKind.Multiline : NewFieldKind.Text,
