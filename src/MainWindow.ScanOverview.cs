@@ -10,10 +10,11 @@ public partial class MainWindow
     {
         internal void OnMoveDragDelta(object sender, DragDeltaEventArgs e)
         {
-            // Changes accumulate from the drag start and are applied to the original rectangle,
-            // not to the last result.
-            dx += e.HorizontalChange;
-            dy += e.VerticalChange;
+            // The thumb moves with the rectangle and reports each change from where it is now, so
+            // the offset from the drag start is the thumb's offset plus this change; it is applied
+            // to the original rectangle, not to the last result.
+            dx = current.X - original.X + e.HorizontalChange;
+            dy = current.Y - original.Y + e.VerticalChange;
             current = SignatureGeometry.Move(original, dx, dy,
                 new System.Windows.Size(abu.Overlay.Width, abu.Overlay.Height));
             abv();
@@ -21,8 +22,9 @@ public partial class MainWindow
 
         internal void OnResizeDragDelta(object sender, DragDeltaEventArgs e)
         {
-            dx += e.HorizontalChange;
-            dy += e.VerticalChange;
+            // The corner thumb moves with the rectangle's bottom-right corner.
+            dx = current.Width - original.Width + e.HorizontalChange;
+            dy = current.Height - original.Height + e.VerticalChange;
             // Dragging along the dominant axis sets the width directly; a mostly vertical drag is
             // scaled by the original aspect ratio, so a 200x100 signature dragged down 30 grows 60
             // wide.
