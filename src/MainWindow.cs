@@ -61,6 +61,9 @@ public partial class MainWindow
 
         var thumbnail = new FrameworkElementFactory(typeof(Image));
         thumbnail.SetBinding(Image.SourceProperty, new Binding(nameof(PagePreview.Thumbnail)));
+        // A render keeps the page's display size whatever its scale, so a preview is held to the
+        // 150 pixels it was drawn at.
+        thumbnail.SetValue(WidthProperty, 150.0);
         var label = new FrameworkElementFactory(typeof(TextBlock));
         label.SetBinding(TextBlock.TextProperty, new Binding(nameof(PagePreview.Label)));
         var preview = new FrameworkElementFactory(typeof(StackPanel));
