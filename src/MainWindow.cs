@@ -216,12 +216,8 @@ public partial class MainWindow
         int page = session.Page;
         foreach (var mark in Overlay.Children.OfType<Rectangle>().ToList()) Overlay.Children.Remove(mark);
         if (session.ScanMode)
-        {
-            // Recognised lines are in page space from the corner of the page's area.
-            var area = doc.PageBounds(page, new Rect(doc.PageSize(page)));
             foreach (var line in session.ScanLines)
-                Mark(doc.DisplayBounds(page, Rect.Offset(line.Bounds, area.X, area.Y)), Brushes.SeaGreen, line.Text);
-        }
+                Mark(doc.DisplayBounds(page, line.Bounds), Brushes.SeaGreen, line.Text);
         if (selected?.Page == page) Mark(doc.DisplayBounds(page, selected.Bounds), Brushes.DodgerBlue, null).StrokeThickness = 2;
     }
 
@@ -350,8 +346,11 @@ public partial class MainWindow
         Status("Recognising text…");
         try
         {
-            // About 200 dpi, with the page's size in page space for the lines' coordinates.
-            var lines = await OcrService.Recognize(doc.Render(page, 200 / 96.0), doc.PageBounds(page, new Rect(doc.PageSize(page))).Size);
+            // About 200 dpi. The image is the page as shown, turned by its rotation, so the lines
+            // come back in display units counted up from its bottom edge; each goes to page space.
+            var size = doc.PageSize(page);
+            var lines = (await OcrService.Recognize(doc.Render(page, 200 / 96.0), size)).ConvertAll(line =>
+                line with { Bounds = doc.PageBounds(page, new Rect(line.Bounds.X, size.Height - line.Bounds.Bottom, line.Bounds.Width, line.Bounds.Height)) });
             string version = await Task.Run(() => OcrService.Version);
             session.ScanLines = lines;
             session.ScanMode = true;
