@@ -55,8 +55,11 @@ public static class PdfFormCreation
     var child = Nav(annots[field.Index])!.AsObject();
     int fieldPosition = fields.ToList().FindIndex(n => n is JsonValue v && v.TryGetValue(out string? id) && id == reference);
     // Only a top-level widget that carries the /PDFGCreated marker, has its own "u:" name and is
-    // listed in /Fields may be removed. Other form structures are left untouched.
-    if (child["/PDFGCreated"]?.GetValue<bool>() != true || child["/T"]?.GetValue<string>() != "u:" + field.Name || child["/Kids"] != null || fieldPosition < 0)
+    // listed in /Fields may be removed. qpdf gives a name with many accented letters, such as
+    // "Größe", as "b:" bytes instead; that name was read by pdfium above. Other form structures
+    // are left untouched.
+    string? own = child["/T"]?.GetValue<string>();
+    if (child["/PDFGCreated"]?.GetValue<bool>() != true || own != "u:" + field.Name && own?.StartsWith("b:", StringComparison.Ordinal) != true || child["/Kids"] != null || fieldPosition < 0)
       throw new InvalidOperationException("Removal is available for fields created by PDF-G. Existing form structures are preserved.");
 
     annots.RemoveAt(field.Index);
@@ -166,7 +169,9 @@ public static class PdfFormCreation
         ["/Type"] = "/Annot", ["/Subtype"] = "/Widget",
         ["/FT"] = add.Kind == NewFieldKind.CheckBox ? "/Btn" : add.Kind == NewFieldKind.Dropdown ? "/Ch" : "/Tx",
         ["/T"] = "u:" + add.Name, ["/TU"] = "u:" + add.Name, ["/P"] = pageId,
-        ["/Rect"] = new JsonArray(add.Bounds.Left, add.Bounds.Top, add.Bounds.Right, add.Bounds.Bottom),
+        // Written through N: a JSON number such as -6.1E-05 (an edge of the page) would reach the
+        // PDF in exponent form, which PDF does not read as a number.
+        ["/Rect"] = JsonNode.Parse($"[{N(add.Bounds.Left)}, {N(add.Bounds.Top)}, {N(add.Bounds.Right)}, {N(add.Bounds.Bottom)}]"),
         ["/F"] = 4,
         ["/Ff"] = (add.Required ? 2 : 0) | (add.Kind == NewFieldKind.Multiline ? 1 << 12 : add.Kind == NewFieldKind.Dropdown ? 1 << 17 : 0),
         ["/DA"] = "u:" + font + " 12 Tf 0 g",
