@@ -108,7 +108,7 @@ public static class FormDetection
                 .OrderBy(t => Math.Abs(t.Item2.Right - box.Left) + Math.Abs(t.Item2.Top - box.Top)).FirstOrDefault();
             string label = string.IsNullOrWhiteSpace(best.Text) ? "Field" :
                 new string(best.Text!.Trim().TrimEnd(':').Where(c => !char.IsControl(c) && c != '.').Take(70).ToArray());
-            if (label.Length == 0) label = "Field";
+            if (string.IsNullOrWhiteSpace(label)) label = "Field";
             string name = label;
             // Appends " 2", " 3"… until the name is new across the whole document; names are
             // compared ordinally.
