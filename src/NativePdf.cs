@@ -15,7 +15,7 @@ public static class NativePdf
     [DllImport(D, CallingConvention = CallingConvention.Cdecl)]
     public static extern int FPDFPath_SetDrawMode(nint path, int fillMode, int stroke);
     [DllImport(D, CallingConvention = CallingConvention.Cdecl)]
-    public static extern uint FPDFFont_GetBaseFontName(nint font, byte[] buffer, uint length);
+    public static extern nuint FPDFFont_GetBaseFontName(nint font, byte[] buffer, nuint length);
     [DllImport(D, CallingConvention = CallingConvention.Cdecl)]
     public static extern int FPDFFont_GetFlags(nint font);
     [DllImport(D, CallingConvention = CallingConvention.Cdecl)]
@@ -113,7 +113,7 @@ public static class NativePdf
     [DllImport(D, CallingConvention = CallingConvention.Cdecl)]
     public static extern nint FPDFTextObj_GetFont(nint obj);
     [DllImport(D, CallingConvention = CallingConvention.Cdecl)]
-    public static extern uint FPDFFont_GetFamilyName(nint font, byte[] buffer, uint length);
+    public static extern nuint FPDFFont_GetFamilyName(nint font, byte[] buffer, nuint length);
     [DllImport(D, CallingConvention = CallingConvention.Cdecl)]
     public static extern int FPDFFont_GetIsEmbedded(nint font);
     [DllImport(D, CallingConvention = CallingConvention.Cdecl)]
