@@ -322,12 +322,16 @@ public sealed class PdfDocument : IDisposable
         }
     }
 
+    /// <summary>
+    /// A signed PDF is saved as an update after its original bytes (FPDF_INCREMENTAL), so the bytes
+    /// its signatures cover stay as they were.
+    /// </summary>
     public byte[] Bytes()
     {
-        lock (Gate) return Save(handle);
+        lock (Gate) return Save(handle, Info.IsSigned ? 1u : 0);
     }
 
-    static byte[] Save(nint document)
+    static byte[] Save(nint document, uint flags = 0)
     {
         var output = new MemoryStream();
         WriteBlock write = (_, data, size) =>
@@ -338,7 +342,7 @@ public sealed class PdfDocument : IDisposable
             return 1;
         };
         var writer = new Writer { Version = 1, WriteBlock = Marshal.GetFunctionPointerForDelegate(write) };
-        bool saved = FPDF_SaveAsCopy(document, ref writer, 0) != 0;
+        bool saved = FPDF_SaveAsCopy(document, ref writer, flags) != 0;
         GC.KeepAlive(write);
         if (!saved) throw new IOException("The PDF could not be saved.");
         return output.ToArray();
