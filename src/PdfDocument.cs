@@ -80,6 +80,14 @@ public sealed class PdfDocument : IDisposable
 
     public Size PageSize(int page) => Info.Pages[page].Size;
 
+    /// <summary>
+    /// The page's /Rotate, in quarter turns clockwise.
+    /// </summary>
+    public int Rotation(int page)
+    {
+        lock (Gate) return FPDFPage_GetRotation(Page(page));
+    }
+
     public Rect PageBounds(int page, Rect display) => Rect.Transform(display, ToPage(page));
 
     public Rect DisplayBounds(int page, Rect bounds)

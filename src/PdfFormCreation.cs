@@ -176,7 +176,8 @@ public static class PdfFormCreation
         ["/Ff"] = (add.Required ? 2 : 0) | (add.Kind == NewFieldKind.Multiline ? 1 << 12 : add.Kind == NewFieldKind.Dropdown ? 1 << 17 : 0),
         ["/DA"] = "u:" + font + " 12 Tf 0 g",
         ["/BS"] = new JsonObject { ["/W"] = 1, ["/S"] = "/S" },
-        ["/MK"] = new JsonObject { ["/BC"] = new JsonArray(0.45, 0.45, 0.45) },
+        // /R turns the field's content with the page, so its text reads upright as the page is shown.
+        ["/MK"] = new JsonObject { ["/BC"] = new JsonArray(0.45, 0.45, 0.45), ["/R"] = source.Rotation(add.Page) * 90 },
         ["/PDFGCreated"] = true
       };
       if (add.Kind == NewFieldKind.CheckBox)
