@@ -6,7 +6,7 @@ namespace PdfG;
 
 public partial class MainWindow
 {
-    private sealed partial class bq
+    private sealed partial class SignaturePlacement
     {
         internal void OnMoveDragDelta(object sender, DragDeltaEventArgs e)
         {
@@ -16,8 +16,8 @@ public partial class MainWindow
             dx = current.X - original.X + e.HorizontalChange;
             dy = current.Y - original.Y + e.VerticalChange;
             current = SignatureGeometry.Move(original, dx, dy,
-                new System.Windows.Size(abu.Overlay.Width, abu.Overlay.Height));
-            abv();
+                new Size(window.Overlay.Width, window.Overlay.Height));
+            PlaceParts();
         }
 
         internal void OnResizeDragDelta(object sender, DragDeltaEventArgs e)
@@ -30,8 +30,8 @@ public partial class MainWindow
             // wide.
             double width = original.Width + (Math.Abs(dx) >= Math.Abs(dy) ? dx : dy * original.Width / original.Height);
             current = SignatureGeometry.Resize(original, width,
-                new System.Windows.Size(abu.Overlay.Width, abu.Overlay.Height));
-            abv();
+                new Size(window.Overlay.Width, window.Overlay.Height));
+            PlaceParts();
         }
     }
 }

@@ -37,7 +37,7 @@ public partial class MainWindow
     bool drawing;
     Point? dragStart;
     Rectangle? band;
-    bq? signature;
+    SignaturePlacement? signature;
 
     public MainWindow()
     {
@@ -369,7 +369,7 @@ public partial class MainWindow
         double width = Math.Min(220, Overlay.Width / 2), height = width * image.PixelHeight / image.PixelWidth;
         if (height > Overlay.Height / 2) (width, height) = (width * Overlay.Height / 2 / height, Overlay.Height / 2);
         EndSignature();
-        signature = new bq(this, image, new Rect((Overlay.Width - width) / 2, (Overlay.Height - height) / 2, width, height));
+        signature = new SignaturePlacement(this, image, new Rect((Overlay.Width - width) / 2, (Overlay.Height - height) / 2, width, height));
         ApplySignatureButton.Visibility = CancelSignatureButton.Visibility = Visibility.Visible;
         Status("Move the signature, resize it from its corner, then apply it.");
     }
@@ -454,9 +454,9 @@ public partial class MainWindow
     /// A signature image being placed over the page, with a thumb over it that moves it and one
     /// at its corner that resizes it.
     /// </summary>
-    private sealed partial class bq
+    private sealed partial class SignaturePlacement
     {
-        readonly MainWindow abu;
+        readonly MainWindow window;
         internal readonly BitmapSource image;
         readonly Image picture;
         readonly Thumb move = new() { Opacity = 0, Cursor = Cursors.SizeAll };
@@ -465,9 +465,9 @@ public partial class MainWindow
         Rect original;
         internal Rect current;
 
-        internal bq(MainWindow abu, BitmapSource image, Rect current)
+        internal SignaturePlacement(MainWindow window, BitmapSource image, Rect current)
         {
-            this.abu = abu;
+            this.window = window;
             this.image = image;
             this.current = original = current;
             picture = new Image { Source = image, Stretch = Stretch.Fill, IsHitTestVisible = false };
@@ -475,8 +475,8 @@ public partial class MainWindow
             move.DragDelta += OnMoveDragDelta;
             resize.DragStarted += OnDragStarted;
             resize.DragDelta += OnResizeDragDelta;
-            foreach (var element in new UIElement[] { picture, move, resize }) abu.Overlay.Children.Add(element);
-            abv();
+            foreach (var element in new UIElement[] { picture, move, resize }) window.Overlay.Children.Add(element);
+            PlaceParts();
         }
 
         // Each drag starts again from the rectangle as it is now.
@@ -487,7 +487,7 @@ public partial class MainWindow
         }
 
         // Puts the picture and its thumbs at the current rectangle.
-        void abv()
+        void PlaceParts()
         {
             Place(picture, current);
             Place(move, current);
@@ -496,7 +496,7 @@ public partial class MainWindow
 
         internal void Remove()
         {
-            foreach (var element in new UIElement[] { picture, move, resize }) abu.Overlay.Children.Remove(element);
+            foreach (var element in new UIElement[] { picture, move, resize }) window.Overlay.Children.Remove(element);
         }
     }
 }
