@@ -73,19 +73,17 @@ public static class FormDetection
             if (boxes.Any(r => r.IntersectsWith(box))) continue;
 
             // Confirm the box interior is blank (ink ≤ 3.5%).
-            int inside = 0, white = 0;
+            int inside = 0, inked = 0;
             // Samples every second pixel, inset 4 pixels from each edge so the border lines
             // themselves are not counted.
             for (int by = (int)(box.Top * 2) + 4; by < box.Bottom * 2 - 4; by += 2)
                 for (int bx = (int)(box.Left * 2) + 4; bx < box.Right * 2 - 4; bx += 2)
                 {
                     inside++;
-                    // This counter tallies inked samples despite its name; the test below rejects
-                    // a box when they exceed 3.5% of samples.
-                    if (Ink(bx, by)) white++;
+                    if (Ink(bx, by)) inked++;
                 }
             // Fewer than 4 samples means the box is too small to judge blank, so it is skipped.
-            if (inside < 4 || white > inside * 0.035) continue;
+            if (inside < 4 || inked > inside * 0.035) continue;
 
             boxes.Add(box);
             if (boxes.Count >= 80) break;
@@ -96,16 +94,16 @@ public static class FormDetection
 
         // 3) Skip boxes that already carry a field, and label from nearby text.
         var existing = doc.FormFields(page).Select(f => doc.DisplayBounds(page, f.Bounds)).ToArray();
-        var texts = doc.TextSelections(page).Select(t => (t.Text, doc.DisplayBounds(page, t.Bounds))).ToArray();
+        var texts = doc.TextSelections(page).Select(t => (t.Text, Bounds: doc.DisplayBounds(page, t.Bounds))).ToArray();
         var taken = doc.AllFormFields().Select(f => f.Name).ToHashSet(StringComparer.Ordinal);
         var result = new List<NewFormField>();
         foreach (var box in boxes.OrderBy(b => b.Top).ThenBy(b => b.Left))
         {
             if (existing.Any(r => r.IntersectsWith(box))) continue;
             var best = texts.Where(t =>
-                    (t.Item2.Right <= box.Left + 4 && Math.Abs(t.Item2.Top - box.Top) < 18) ||
-                    (t.Item2.Bottom <= box.Top + 3 && box.Top - t.Item2.Bottom < 24 && Math.Abs(t.Item2.Left - box.Left) < 30))
-                .OrderBy(t => Math.Abs(t.Item2.Right - box.Left) + Math.Abs(t.Item2.Top - box.Top)).FirstOrDefault();
+                    (t.Bounds.Right <= box.Left + 4 && Math.Abs(t.Bounds.Top - box.Top) < 18) ||
+                    (t.Bounds.Bottom <= box.Top + 3 && box.Top - t.Bounds.Bottom < 24 && Math.Abs(t.Bounds.Left - box.Left) < 30))
+                .OrderBy(t => Math.Abs(t.Bounds.Right - box.Left) + Math.Abs(t.Bounds.Top - box.Top)).FirstOrDefault();
             string label = string.IsNullOrWhiteSpace(best.Text) ? "Field" :
                 new string(best.Text!.Trim().TrimEnd(':').Where(c => !char.IsControl(c) && c != '.').Take(70).ToArray());
             if (string.IsNullOrWhiteSpace(label)) label = "Field";
