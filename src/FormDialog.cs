@@ -17,17 +17,17 @@ public sealed class FormDialog : ThemedWindow {
         Title = "Fill PDF form";
         Width = Math.Min(600, SystemParameters.WorkArea.Width); Height = Math.Min(740, SystemParameters.WorkArea.Height);
         MinWidth = 350; MinHeight = 300; WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        var grid = new DockPanel { Margin = new Thickness(24) }; Content = grid;
+        var layout = new DockPanel { Margin = new Thickness(24) }; Content = layout;
         var heading = new StackPanel();
-        DockPanel.SetDock(heading, Dock.Top); grid.Children.Add(heading);
+        DockPanel.SetDock(heading, Dock.Top); layout.Children.Add(heading);
         heading.Children.Add(new TextBlock { Text = "Fill your form", FontSize = 24, FontWeight = FontWeights.SemiBold });
         heading.Children.Add(new TextBlock { Text = "Apply updates the PDF. Save keeps an interactive copy. Required fields are marked *; you can save a partial form.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 16) });
-        var bottom = new StackPanel { Margin = new Thickness(0, 12, 0, 0) }; DockPanel.SetDock(bottom, Dock.Bottom); grid.Children.Add(bottom);
+        var bottom = new StackPanel { Margin = new Thickness(0, 12, 0, 0) }; DockPanel.SetDock(bottom, Dock.Bottom); layout.Children.Add(bottom);
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap, Style = (Style)FindResource("ErrorText"), Margin = new Thickness(0, 12, 0, 10) }; bottom.Children.Add(error);
         var buttons = new StackPanel { Orientation = Orientation.Horizontal }; bottom.Children.Add(buttons);
-        var save = new Button { Content = "Apply form changes", Style = (Style)FindResource("Primary") }; buttons.Children.Add(save); buttons.Children.Add(new Button { Content = "Cancel", IsCancel = true });
+        var applyButton = new Button { Content = "Apply form changes", Style = (Style)FindResource("Primary") }; buttons.Children.Add(applyButton); buttons.Children.Add(new Button { Content = "Cancel", IsCancel = true });
         bottom.Children.Add(new TextBlock { Text = "Automatic calculations, validation scripts, submit buttons and XFA forms are not supported.", FontSize = 11, TextWrapping = TextWrapping.Wrap, Style = (Style)FindResource("Muted"), Margin = new Thickness(0, 12, 0, 0) });
-        var stack = new StackPanel(); var scroll = new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }; grid.Children.Add(scroll);
+        var stack = new StackPanel(); var scroll = new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }; layout.Children.Add(scroll);
         FrameworkElement? focusControl = null, firstControl = null;
         // Unnamed fields get a page-and-index key, so each stays its own entry instead of all
         // merging under the empty name; named fields sharing a name, such as radio widgets, become
@@ -94,7 +94,7 @@ public sealed class FormDialog : ThemedWindow {
             if (field.Editable && firstControl is null) firstControl = input;
             if (focus is not null && group.Any(f => f.Page == focus.Page && f.Index == focus.Index)) focusControl = input;
         }
-        save.Click += (_, _) => {
+        applyButton.Click += (_, _) => {
             // The dialog closes only after apply returns; an exception keeps it open and shows the
             // message inline, and apply is skipped when nothing changed.
             try { var changes = Changes(); if (changes.Length > 0) apply(changes); DialogResult = true; }

@@ -196,10 +196,10 @@ public static class PdfFormCreation
         if (add.Kind == NewFieldKind.Dropdown)
           obj["/Opt"] = new JsonArray(add.Options!.Select(s => JsonValue.Create("u:" + s)).ToArray());
       }
-      string w8 = NewValue(obj);
+      string widget = NewValue(obj);
       // A single object serves as both the field and its widget, so the same reference goes into
       // /Fields and into the page's /Annots.
-      fields.Add(w8); annots.Add(w8);
+      fields.Add(widget); annots.Add(widget);
       // This runs on every pass because several additions can land on the same page. Each call
       // replaces the earlier patch entry with a newer copy.
       Set(annots); Set(page);
