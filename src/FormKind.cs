@@ -1,6 +1,3 @@
-using System.CodeDom.Compiler;
-using System.Windows;
-
 namespace PdfG;
 
 /// <summary>

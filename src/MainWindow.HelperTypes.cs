@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Automation;
-using PdfG.Core;
 
 namespace PdfG;
 
