@@ -2,7 +2,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 
 namespace PdfG;
@@ -62,8 +61,7 @@ internal static class NativeOcr
     public static string Version => Marshal.PtrToStringUTF8(TessVersion()) ?? "unknown";
 }
 
-internal
-static class OcrEngine
+internal static class OcrEngine
 {
     internal static List<ScanLine> RecognizePixels(byte[] pixels, int width, int height, Size pageSize)
     {

@@ -213,7 +213,7 @@ public sealed class PdfDocument : IDisposable
                     FPDFPageObj_GetMatrix(obj, out NativePdf.Matrix matrix);
                     nint font = FPDFTextObj_GetFont(obj);
                     var fontName = new byte[FPDFFont_GetBaseFontName(font, [], 0)];
-                    FPDFFont_GetBaseFontName(font, fontName, (uint)fontName.Length);
+                    FPDFFont_GetBaseFontName(font, fontName, (nuint)fontName.Length);
                     // Text in an embedded font can hold only the glyphs embedded, so it is not
                     // offered for editing.
                     bool embedded = FPDFFont_GetIsEmbedded(font) == 1;
