@@ -47,10 +47,7 @@ namespace PdfG
         /// Represents whether the user has permission to copy content from the document.
         /// </summary>
         bool CanCopy);
-}
 
-namespace PdfG
-{
     /// <summary>
     /// One page, with its size in display units (1/96 inch) after the page's rotation.
     /// </summary>
